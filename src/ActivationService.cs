@@ -109,7 +109,7 @@ internal static partial class ActivationService
 	{
 		string endpoint = useAlternate ? StringTable.fb(-11765144) : StringTable.fb(-11765179);
 		string suffix = useAlternate ? (includeVersion ? StringTable.fb(-11765240) : StringTable.fb(-11765230)) : string.Empty;
-		string url = $"{StringTable.fb(-11765241)}{endpoint}{StringTable.fb(-11765036)}{Uri.EscapeDataString(productKey)}{StringTable.fb(-11765036)}{Uri.EscapeDataString(machineId)}{suffix}{StringTable.fb(-11765036)}{67}";
+		string url = $"{ReadServerBase()}{endpoint}{StringTable.fb(-11765036)}{Uri.EscapeDataString(productKey)}{StringTable.fb(-11765036)}{Uri.EscapeDataString(machineId)}{suffix}{StringTable.fb(-11765036)}{67}";
 
 		using HttpResponseMessage response = await Client.GetAsync(url).ConfigureAwait(false);
 

@@ -10,4 +10,6 @@ internal readonly record struct DateStamp
 		this.date = date;
 		this.approximate = approximate;
 	}
+
+	public bool IsAfter(DateOnly last) => date > last;
 }

@@ -39,6 +39,24 @@ internal sealed record Settings(
         return File.Exists(current) ? current : Path.Combine(LegacyFolder, name);
     }
 
+    /// <summary>
+    /// The saved settings and null; the defaults when none are saved, and the defaults with an
+    /// error key when the file cannot be read or parsed.
+    /// </summary>
+    public static (Settings, string?) Load()
+    {
+        var path = ReadPreference("settings.json");
+        if (!File.Exists(path)) return (new Settings(), null);
+        try
+        {
+            return (JsonSerializer.Deserialize<Settings>(File.ReadAllText(path)) ?? new Settings(), null);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return (new Settings(), "SettingsLoadFailed");
+        }
+    }
+
     public void Save()
     {
         // CreateDirectory does nothing when the folder already exists.

@@ -204,6 +204,7 @@ namespace App.Icons
             {
                 // When unsupported, notificationManager stays null and ShowNotification falls back
                 // to a balloon tip.
+                WindowsAppRuntimeLoader.WindowsAppRuntime_EnsureIsLoaded();
                 if (!AppNotificationManager.IsSupported()) return;
 
                 AppNotificationManager manager = AppNotificationManager.Default;
@@ -285,14 +286,14 @@ namespace App.Icons
             {
                 // Any failure other than running out of memory leaves active false, so the mode
                 // becomes Disabled.
-                active = await ActivationService.yj();
+                active = await ActivationService.VerifyAsync();
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
             {
             }
 
             // Replaces mode only while it is still Starting. For example, if OnHelpCompleted wrote
-            // Active before yj() returned false, mode stays Active instead of Disabled.
+            // Active before VerifyAsync() returned false, mode stays Active instead of Disabled.
             Interlocked.CompareExchange(
                 ref mode,
                 active ? (int)DisplayMode.Active : (int)DisplayMode.Disabled,
