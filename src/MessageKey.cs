@@ -1,5 +1,5 @@
 /*
- * A language-file key with optional format arguments; mv() gives its text in the current language.
+ * A language-file key with optional format arguments; Text() gives its text in the current language.
  */
 internal sealed class MessageKey
 {
@@ -14,7 +14,7 @@ internal sealed class MessageKey
 
     public static explicit operator MessageKey(string key) => new(key, Array.Empty<object>());
 
-    public string mv() => Localizer.km(key, args);
+    public string Text() => Localizer.km(key, args);
 
-    public string xx() => key;
+    public string Key() => key;
 }

@@ -2,21 +2,21 @@
  * One poll result: the status text key, the game module, a detail line, whether it is an error,
  * whether the game is attached, whether the module's time has expired, and a notification to show.
  */
-internal sealed class StatusReport(MessageKey wo, ModuleKey? module, MessageKey? detail, bool error, bool attached, bool expired, MessageKey? notification)
+internal sealed class StatusReport(MessageKey status, ModuleKey? module, MessageKey? detail, bool error, bool attached, bool expired, MessageKey? notification)
 {
-    public MessageKey wo { get; } = wo;
+    public MessageKey Status { get; } = status;
 
-    public bool er() => error;
+    public bool IsError() => error;
 
-    public ModuleKey? wt() => module;
+    public ModuleKey? Module() => module;
 
-    public bool wu() => attached;
+    public bool IsAttached() => attached;
 
-    public bool ww() => expired;
+    public bool IsExpired() => expired;
 
-    public MessageKey? wx() => notification;
+    public MessageKey? Notification() => notification;
 
-    public MessageKey? eq() => detail;
+    public MessageKey? Detail() => detail;
 }
 
 /// <summary>

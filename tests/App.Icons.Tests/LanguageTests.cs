@@ -5,8 +5,8 @@ public class LanguageTests
     {
         Localizer.xr(Localizer.ki[0]);
 
-        Assert.Equal("Enter a whole number from 5 to 3600.", new MessageKey("IntervalInvalid", new object[] { 5, 3600 }).mv());
-        Assert.Equal("NoSuchKey", ((MessageKey)"NoSuchKey").mv());
+        Assert.Equal("Enter a whole number from 5 to 3600.", new MessageKey("IntervalInvalid", new object[] { 5, 3600 }).Text());
+        Assert.Equal("NoSuchKey", ((MessageKey)"NoSuchKey").Text());
     }
 
     [Fact]

@@ -17,9 +17,9 @@ public class StatusPollerTests
     {
         StatusReport report = Poll(new ModuleKey("no-such-game-process"), Today, new FMEasyMode.Settings(), DisplayMode.Disabled);
 
-        Assert.False(report.er());
-        Assert.False(report.wu());
-        Assert.Null(report.wt());
+        Assert.False(report.IsError());
+        Assert.False(report.IsAttached());
+        Assert.Null(report.Module());
     }
 
     [Fact]
@@ -27,20 +27,20 @@ public class StatusPollerTests
     {
         StatusReport report = Poll(Running, Today.AddYears(1), NoActions, DisplayMode.Disabled);
 
-        Assert.Equal("ActionsOff", report.wo.xx());
-        Assert.False(report.er());
-        Assert.Null(report.eq());
-        Assert.Null(report.wx());
+        Assert.Equal("ActionsOff", report.Status.Key());
+        Assert.False(report.IsError());
+        Assert.Null(report.Detail());
+        Assert.Null(report.Notification());
     }
 
     [Fact]
     public void ExpiredModuleIsReportedUnlessTheModeIsActive()
     {
         StatusReport disabled = Poll(Running, Today.AddDays(-1), NoActions, DisplayMode.Disabled);
-        Assert.True(disabled.ww());
-        Assert.Equal(Running, disabled.wt());
+        Assert.True(disabled.IsExpired());
+        Assert.Equal(Running, disabled.Module());
 
-        Assert.False(Poll(Running, Today.AddDays(-1), NoActions, DisplayMode.Active).ww());
-        Assert.False(Poll(Running, Today, NoActions, DisplayMode.Disabled).ww());
+        Assert.False(Poll(Running, Today.AddDays(-1), NoActions, DisplayMode.Active).IsExpired());
+        Assert.False(Poll(Running, Today, NoActions, DisplayMode.Disabled).IsExpired());
     }
 }

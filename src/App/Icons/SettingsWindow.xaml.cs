@@ -109,7 +109,7 @@ public sealed partial class SettingsWindow : Window
     internal void ShowStatus(StatusReport status)
     {
         this.status = status;
-        string text = status.wo.mv();
+        string text = status.Status.Text();
         // Announces only when the text actually changes, so an identical repeated report is not
         // read out again.
         if (this.StatusText.Text != text)
@@ -117,9 +117,9 @@ public sealed partial class SettingsWindow : Window
             this.StatusText.Text = text;
             UIElementAutomationPeer.CreatePeerForElement(this.StatusText)?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
         }
-        this.StatusDetailText.Text = status.eq()?.mv() ?? string.Empty;
+        this.StatusDetailText.Text = status.Detail()?.Text() ?? string.Empty;
         this.StatusDetailText.Visibility = ((this.StatusDetailText.Text.Length == 0) ? Visibility.Collapsed : Visibility.Visible);
-        this.WarningText.Visibility = (status.ww() ? Visibility.Visible : Visibility.Collapsed);
+        this.WarningText.Visibility = (status.IsExpired() ? Visibility.Visible : Visibility.Collapsed);
     }
 
     internal void ShowMode(DisplayMode mode)
@@ -147,7 +147,7 @@ public sealed partial class SettingsWindow : Window
     internal void ShowNotice(MessageKey? notice)
     {
         this.notice = notice;
-        this.NoticeText.Text = notice?.mv() ?? string.Empty;
+        this.NoticeText.Text = notice?.Text() ?? string.Empty;
         this.NoticeText.Visibility = ((notice == null) ? Visibility.Collapsed : Visibility.Visible);
         // Unlike ShowStatus, this announces on every call, including a cleared notice and the
         // redraw from RefreshTexts.
@@ -217,7 +217,7 @@ public sealed partial class SettingsWindow : Window
         {
             this.ShowError((MessageKey)"LanguageFellBackToEnglish");
         }
-        else if (this.error?.xx() == "LanguageFellBackToEnglish")
+        else if (this.error?.Key() == "LanguageFellBackToEnglish")
         {
             this.ShowError(null);
         }
@@ -354,7 +354,7 @@ public sealed partial class SettingsWindow : Window
     private void ShowError(MessageKey? status)
     {
         this.error = status;
-        this.ErrorText.Text = status?.mv() ?? string.Empty;
+        this.ErrorText.Text = status?.Text() ?? string.Empty;
         this.ErrorText.Visibility = ((status == null) ? Visibility.Collapsed : Visibility.Visible);
         // Only a shown message is announced; clearing is silent.
         if (status != null)

@@ -61,7 +61,7 @@ namespace App.Icons
         private bool showUpdateMessages;
         /// <summary>
         /// Limits the error balloon to once per stretch of error reports; a report with a module or
-        /// wu() re-arms it.
+        /// IsAttached() re-arms it.
         /// </summary>
         private bool errorBalloonShown;
         private FMEasyMode.Settings settings = new(30, true, true, true, true);
@@ -159,28 +159,28 @@ namespace App.Icons
             startupStatus = report;
             mainWindow?.ShowStatus(report);
 
-            if (report.er() && !errorBalloonShown)
+            if (report.IsError() && !errorBalloonShown)
             {
                 errorBalloonShown = true;
                 trayIcon?.ShowBalloonTip(
                     7000,
-                    report.wo.mv(),
+                    report.Status.Text(),
                     Localizer.km(StringTable.fb(-11766327), Array.Empty<object>()),
                     ToolTipIcon.Warning);
             }
-            else if (report.wt().HasValue || report.wu())
+            else if (report.Module().HasValue || report.IsAttached())
             {
                 errorBalloonShown = false;
             }
 
             // An expired-module report returns early, skipping the help-window close and the toast
             // below while the module stays expired.
-            if (report.ww() && report.wt() is { } module)
+            if (report.IsExpired() && report.Module() is { } module)
             {
                 if (notifiedModule != module)
                 {
                     notifiedModule = module;
-                    trayIcon?.ShowBalloonTip(7000, StringTable.fb(-11766310), ExpiryConfig.ExpiryNotice.mv(), ToolTipIcon.Warning);
+                    trayIcon?.ShowBalloonTip(7000, StringTable.fb(-11766310), ExpiryConfig.ExpiryNotice.Text(), ToolTipIcon.Warning);
                     // Skipped while ShowModeHelp is running, so the help window is not reopened
                     // during that flow.
                     if (!showingHelp) ShowHelpWindow();
@@ -188,14 +188,14 @@ namespace App.Icons
                 return;
             }
 
-            if (report.wt().HasValue || report.wu())
+            if (report.Module().HasValue || report.IsAttached())
             {
                 notifiedModule = null;
                 // Closing raises HelpWindow_Closed, which clears helpWindow.
                 helpWindow?.Close();
             }
 
-            if (report.wx() is { } message) ShowNotification(message.mv());
+            if (report.Notification() is { } message) ShowNotification(message.Text());
         }
 
         private void RegisterNotifications()
