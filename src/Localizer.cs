@@ -8,16 +8,16 @@ using System.Text.Json;
 
 internal static class Localizer
 {
-    internal static readonly LanguageOption[] ki = { new("en", "English"), new("de", "Deutsch") };
+    internal static readonly LanguageOption[] Languages = { new("en", "English"), new("de", "Deutsch") };
 
     private const string PreferenceName = "language";
 
-    private static LanguageOption current = ki[0];
-    private static Dictionary<string, string> texts = Load(ki[0]) ?? new();
+    private static LanguageOption current = Languages[0];
+    private static Dictionary<string, string> texts = Load(Languages[0]) ?? new();
 
-    internal static LanguageOption km() => current;
+    internal static LanguageOption CurrentLanguage() => current;
 
-    internal static string km(string key, params object[] args)
+    internal static string Translate(string key, params object[] args)
     {
         string text = texts.TryGetValue(key, out string? value) ? value : key;
         return args.Length == 0 ? text : string.Format(CultureInfo.GetCultureInfo(current.Code), text, args);
@@ -26,7 +26,7 @@ internal static class Localizer
     /// <summary>
     /// Switches to the language and saves the choice; false when its texts failed to load.
     /// </summary>
-    internal static bool xr(LanguageOption language)
+    internal static bool SelectLanguage(LanguageOption language)
     {
         bool loaded = Apply(language);
         try
@@ -43,18 +43,18 @@ internal static class Localizer
     /// <summary>
     /// Loads the language chosen in an earlier run.
     /// </summary>
-    internal static void xp()
+    internal static void LoadSavedLanguage()
     {
         string path = FMEasyMode.Settings.ReadPreference(PreferenceName);
-        string code = File.Exists(path) ? File.ReadAllText(path).Trim() : ki[0].Code;
-        Apply(ki.FirstOrDefault(option => option.Code == code) ?? ki[0]);
+        string code = File.Exists(path) ? File.ReadAllText(path).Trim() : Languages[0].Code;
+        Apply(Languages.FirstOrDefault(option => option.Code == code) ?? Languages[0]);
     }
 
     private static bool Apply(LanguageOption language)
     {
         Dictionary<string, string>? loaded = Load(language);
-        current = loaded is null ? ki[0] : language;
-        texts = loaded ?? Load(ki[0]) ?? new();
+        current = loaded is null ? Languages[0] : language;
+        texts = loaded ?? Load(Languages[0]) ?? new();
         return loaded is not null;
     }
 

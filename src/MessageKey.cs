@@ -14,7 +14,7 @@ internal sealed class MessageKey
 
     public static explicit operator MessageKey(string key) => new(key, Array.Empty<object>());
 
-    public string Text() => Localizer.km(key, args);
+    public string Text() => Localizer.Translate(key, args);
 
     public string Key() => key;
 }

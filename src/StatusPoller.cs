@@ -75,7 +75,7 @@ internal sealed class StatusPoller : IDisposable
             lastActions = now;
             string[] actions = new[] { ("Fitness", settings.Fitness), ("Heal", settings.Heal), ("Morale", settings.Morale), ("Tactical", settings.Tactical) }
                 .Where(action => action.Item2)
-                .Select(action => Localizer.km(action.Item1))
+                .Select(action => Localizer.Translate(action.Item1))
                 .ToArray();
             handled = new MessageKey("ActionsHandled", new object[] { string.Join(", ", actions), now.ToLocalTime().ToString("T") });
         }

@@ -24,5 +24,5 @@ internal static class UpdateChecker
     /// </summary>
     internal static bool nq(UpdateInfoEventArgs info) => AutoUpdater.DownloadUpdate(info);
 
-    internal static string nq() => Localizer.km("Version", InstalledVersion.ToString(3));
+    internal static string nq() => Localizer.Translate("Version", InstalledVersion.ToString(3));
 }

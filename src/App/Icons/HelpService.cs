@@ -39,7 +39,7 @@ internal static class HelpService
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
             {
-                message.Text = Localizer.km("ActivationFailed");
+                message.Text = Localizer.Translate("ActivationFailed");
                 activateButton.IsEnabled = true;
                 return;
             }
@@ -51,7 +51,7 @@ internal static class HelpService
                 window.Close();
                 return;
             }
-            message.Text = Localizer.km(result == ActivationResult.Rejected ? "ActivationRejected" : "ActivationInvalid");
+            message.Text = Localizer.Translate(result == ActivationResult.Rejected ? "ActivationRejected" : "ActivationInvalid");
         };
         window.ShowDialog();
     }
@@ -72,7 +72,7 @@ internal static class HelpService
         panel.Children.Add(closeButton);
         Window window = new()
         {
-            Title = Localizer.km("HelpTitle"),
+            Title = Localizer.Translate("HelpTitle"),
             Content = panel,
             Width = 420,
             SizeToContent = SizeToContent.Height,
@@ -86,11 +86,11 @@ internal static class HelpService
 
     private static TextBlock CreateText(string key)
     {
-        return new TextBlock { Text = key.Length == 0 ? key : Localizer.km(key), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
+        return new TextBlock { Text = key.Length == 0 ? key : Localizer.Translate(key), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
     }
 
     private static Button CreateButton(string key)
     {
-        return new Button { Content = Localizer.km(key), Margin = new Thickness(0, 4, 0, 0), Padding = new Thickness(8, 2, 8, 2) };
+        return new Button { Content = Localizer.Translate(key), Margin = new Thickness(0, 4, 0, 0), Padding = new Thickness(8, 2, 8, 2) };
     }
 }

@@ -84,9 +84,9 @@ public sealed partial class SettingsWindow : Window
         this.suppressEvents = false;
         this.RefreshTexts();
         // The SelectionChanged raised here returns early because the selected item equals
-        // Localizer.km().
-        this.ProfileSelector.ItemsSource = Localizer.ki;
-        this.ProfileSelector.SelectedItem = Localizer.km();
+        // Localizer.CurrentLanguage().
+        this.ProfileSelector.ItemsSource = Localizer.Languages;
+        this.ProfileSelector.SelectedItem = Localizer.CurrentLanguage();
         if (pendingUpdateVersion != null)
         {
             // A pending update value is converted to a MessageKey and shown in the error line.
@@ -126,7 +126,7 @@ public sealed partial class SettingsWindow : Window
     {
         this.mode = mode;
         // Any mode other than Unsupported or Estimated falls through to the ModeMemory key.
-        this.ModeText.Text = Localizer.km(mode == DisplayMode.Unsupported ? "ModeUnsupported" : (mode == DisplayMode.Estimated ? "ModeEstimated" : "ModeMemory"));
+        this.ModeText.Text = Localizer.Translate(mode == DisplayMode.Unsupported ? "ModeUnsupported" : (mode == DisplayMode.Estimated ? "ModeEstimated" : "ModeMemory"));
     }
 
     private void OnExitClick(object sender, RoutedEventArgs e)
@@ -204,13 +204,13 @@ public sealed partial class SettingsWindow : Window
 
     private void OnLanguageSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (!(this.ProfileSelector.SelectedItem is LanguageOption language) || language == Localizer.km())
+        if (!(this.ProfileSelector.SelectedItem is LanguageOption language) || language == Localizer.CurrentLanguage())
         {
             return;
         }
         // A false result means loading failed; texts are refreshed and languageChanged is called
         // either way.
-        bool loaded = Localizer.xr(language);
+        bool loaded = Localizer.SelectLanguage(language);
         this.RefreshTexts();
         this.languageChanged();
         if (!loaded)
@@ -227,23 +227,23 @@ public sealed partial class SettingsWindow : Window
     {
         // The window language follows the current option's Code, so WPF's culture-dependent
         // formatting matches it.
-        this.Language = XmlLanguage.GetLanguage(Localizer.km().Code);
-        this.FitnessCheckBox.Content = Localizer.km("Fitness");
-        this.HealCheckBox.Content = Localizer.km("Heal");
-        this.TacticalCheckBox.Content = Localizer.km("Tactical");
-        this.MoraleCheckBox.Content = Localizer.km("Morale");
-        this.IntervalHelpText.Text = Localizer.km("IntervalHelp");
-        this.IntervalLabel.Text = Localizer.km("IntervalSeconds");
-        this.AutoActionCheckBox.Content = Localizer.km("RunAtStartup");
+        this.Language = XmlLanguage.GetLanguage(Localizer.CurrentLanguage().Code);
+        this.FitnessCheckBox.Content = Localizer.Translate("Fitness");
+        this.HealCheckBox.Content = Localizer.Translate("Heal");
+        this.TacticalCheckBox.Content = Localizer.Translate("Tactical");
+        this.MoraleCheckBox.Content = Localizer.Translate("Morale");
+        this.IntervalHelpText.Text = Localizer.Translate("IntervalHelp");
+        this.IntervalLabel.Text = Localizer.Translate("IntervalSeconds");
+        this.AutoActionCheckBox.Content = Localizer.Translate("RunAtStartup");
         this.FooterText.Text = UpdateChecker.nq();
-        this.ApplyChangesButton.Content = Localizer.km("CheckForUpdates");
+        this.ApplyChangesButton.Content = Localizer.Translate("CheckForUpdates");
         // The stored notice, mode, status and error go through their Show methods again so they
         // render in the new language.
         this.ShowNotice(this.notice);
         this.OpenLink.Inlines.Clear();
-        this.OpenLink.Inlines.Add(Localizer.km("License"));
+        this.OpenLink.Inlines.Add(Localizer.Translate("License"));
         this.ResetLink.Inlines.Clear();
-        this.ResetLink.Inlines.Add(Localizer.km("MoraleWarning"));
+        this.ResetLink.Inlines.Add(Localizer.Translate("MoraleWarning"));
         this.ShowMode(this.mode);
         SettingsWindow.SetAccessibleName(this.ProfileSelector, "Language");
         SettingsWindow.SetAccessibleName(this.IntervalTextBox, "IntervalSeconds");
@@ -258,7 +258,7 @@ public sealed partial class SettingsWindow : Window
 
     private static void SetAccessibleName(FrameworkElement element, string nameKey)
     {
-        string uIName = Localizer.km(nameKey);
+        string uIName = Localizer.Translate(nameKey);
         AutomationProperties.SetName(element, uIName);
         // Text boxes get only the automation name, no tooltip.
         if (!(element is TextBox))

@@ -87,7 +87,7 @@ namespace App.Icons
             }
 
             (settings, settingsError) = FMEasyMode.Settings.Load();
-            Localizer.xp();
+            Localizer.LoadSavedLanguage();
 
             using Stream iconStream = GetResourceStream(new Uri(StringTable.fb(-11766505))).Stream;
             using Icon icon = new(iconStream);
@@ -165,7 +165,7 @@ namespace App.Icons
                 trayIcon?.ShowBalloonTip(
                     7000,
                     report.Status.Text(),
-                    Localizer.km(StringTable.fb(-11766327), Array.Empty<object>()),
+                    Localizer.Translate(StringTable.fb(-11766327)),
                     ToolTipIcon.Warning);
             }
             else if (report.Module().HasValue || report.IsAttached())
@@ -423,8 +423,8 @@ namespace App.Icons
 
         private void UpdateMenuText()
         {
-            openMenuItem!.Text = Localizer.km(StringTable.fb(-11766165), Array.Empty<object>());
-            exitMenuItem!.Text = Localizer.km(StringTable.fb(-11766242), Array.Empty<object>());
+            openMenuItem!.Text = Localizer.Translate(StringTable.fb(-11766165));
+            exitMenuItem!.Text = Localizer.Translate(StringTable.fb(-11766242));
         }
 
         private MessageKey? SaveSettings(FMEasyMode.Settings newSettings)
