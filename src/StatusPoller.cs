@@ -33,7 +33,7 @@ internal sealed class StatusPoller : IDisposable
         this.today = today;
     }
 
-    public StatusReport hb(Func<FMEasyMode.Settings> readSettings, Func<DisplayMode> readMode, CancellationToken cancellationToken)
+    public StatusReport Poll(Func<FMEasyMode.Settings> readSettings, Func<DisplayMode> readMode, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         FMEasyMode.Settings settings = readSettings();

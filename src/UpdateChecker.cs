@@ -11,7 +11,7 @@ internal static class UpdateChecker
     /// <summary>
     /// Null when no feed is set or it gave no answer.
     /// </summary>
-    internal static async Task<UpdateInfoEventArgs?> nq(CancellationToken cancellationToken)
+    internal static async Task<UpdateInfoEventArgs?> CheckAsync(CancellationToken cancellationToken)
     {
         string path = FMEasyMode.Settings.ReadPreference("update-feed.txt");
         if (!File.Exists(path)) return null;
@@ -22,7 +22,7 @@ internal static class UpdateChecker
     /// <summary>
     /// True when the update has been started and the program should exit.
     /// </summary>
-    internal static bool nq(UpdateInfoEventArgs info) => AutoUpdater.DownloadUpdate(info);
+    internal static bool StartUpdate(UpdateInfoEventArgs info) => AutoUpdater.DownloadUpdate(info);
 
-    internal static string nq() => Localizer.Translate("Version", InstalledVersion.ToString(3));
+    internal static string VersionText() => Localizer.Translate("Version", InstalledVersion.ToString(3));
 }

@@ -9,7 +9,7 @@ public class StatusPollerTests
     private static StatusReport Poll(ModuleKey module, DateOnly last, FMEasyMode.Settings settings, DisplayMode mode)
     {
         using StatusPoller poller = new(new Dictionary<ModuleKey, DateOnly> { [module] = last }, () => Today);
-        return poller.hb(() => settings, () => mode, CancellationToken.None);
+        return poller.Poll(() => settings, () => mode, CancellationToken.None);
     }
 
     [Fact]

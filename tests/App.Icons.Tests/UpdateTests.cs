@@ -6,7 +6,7 @@ public class UpdateTests
         File.Delete(feed);
         if (content is not null) File.WriteAllText(feed, content);
         TestFolder.WritePreference("update-feed.txt", new Uri(feed).AbsoluteUri);
-        return await UpdateChecker.nq(CancellationToken.None);
+        return await UpdateChecker.CheckAsync(CancellationToken.None);
     }
 
     private static string Feed(string version) => $"<item><version>{version}</version><url>https://localhost/setup.exe</url></item>";

@@ -12,7 +12,7 @@ internal static class HelpService
     /// <summary>
     /// The help shown when a module's time has expired; its button calls showModeHelp.
     /// </summary>
-    internal static Window jh(Window? owner, Action showModeHelp)
+    internal static Window CreateExpiredHelp(Window? owner, Action showModeHelp)
     {
         Button modeButton = CreateButton("HelpShowMode");
         modeButton.Click += (sender, e) => showModeHelp();
@@ -23,7 +23,7 @@ internal static class HelpService
     /// The mode and licence dialog; onCompleted runs only after a successful activation. Returns
     /// when the dialog closes.
     /// </summary>
-    internal static void jh(Window owner, DisplayMode mode, Action onCompleted)
+    internal static void ShowModeDialog(Window owner, DisplayMode mode, Action onCompleted)
     {
         TextBox licenseBox = new() { Margin = new Thickness(0, 4, 0, 8) };
         TextBlock message = CreateText(string.Empty);
@@ -59,7 +59,7 @@ internal static class HelpService
     /// <summary>
     /// The help opened from the settings window's warning link.
     /// </summary>
-    internal static void jh()
+    internal static void ShowHelp()
     {
         CreateWindow(null, CreateText("HelpText")).Show();
     }

@@ -136,7 +136,7 @@ public sealed partial class SettingsWindow : Window
 
     private void OnHelpClick(object sender, RoutedEventArgs e)
     {
-        HelpService.jh();
+        HelpService.ShowHelp();
     }
 
     private async void OnCheckForUpdateClick(object sender, RoutedEventArgs e)
@@ -235,7 +235,7 @@ public sealed partial class SettingsWindow : Window
         this.IntervalHelpText.Text = Localizer.Translate("IntervalHelp");
         this.IntervalLabel.Text = Localizer.Translate("IntervalSeconds");
         this.AutoActionCheckBox.Content = Localizer.Translate("RunAtStartup");
-        this.FooterText.Text = UpdateChecker.nq();
+        this.FooterText.Text = UpdateChecker.VersionText();
         this.ApplyChangesButton.Content = Localizer.Translate("CheckForUpdates");
         // The stored notice, mode, status and error go through their Show methods again so they
         // render in the new language.

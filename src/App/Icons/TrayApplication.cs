@@ -142,7 +142,7 @@ namespace App.Icons
                 {
                     // ReadSettings and ReadMode are passed as delegates, so each poll reads the
                     // latest fields rather than values captured at start.
-                    StatusReport status = poller.hb(ReadSettings, ReadMode, cancellationToken);
+                    StatusReport status = poller.Poll(ReadSettings, ReadMode, cancellationToken);
                     // Awaiting the dispatcher means a report is fully handled on the UI thread
                     // before the loop waits for the next tick.
                     await Dispatcher.InvokeAsync(() => OnStatusChanged(status));
@@ -305,7 +305,7 @@ namespace App.Icons
         {
             helpWindow?.Close();
             // The settings window is passed only while visible, otherwise null.
-            Window window = HelpService.jh(mainWindow?.IsVisible == true ? mainWindow : null, ShowModeHelp);
+            Window window = HelpService.CreateExpiredHelp(mainWindow?.IsVisible == true ? mainWindow : null, ShowModeHelp);
             helpWindow = window;
             window.Closed += HelpWindow_Closed;
             window.Show();
@@ -314,7 +314,8 @@ namespace App.Icons
 
         private void ShowModeHelp()
         {
-            // Guards against reentry; the finally clears the flag even if HelpService.jh throws.
+            // Guards against reentry; the finally clears the flag even if HelpService.ShowModeDialog
+            // throws.
             if (showingHelp) return;
             ShowSettingsWindow();
             // ShowSettingsWindow returns early once exit has begun, leaving mainWindow null.
@@ -323,7 +324,7 @@ namespace App.Icons
             showingHelp = true;
             try
             {
-                HelpService.jh(mainWindow, ReadMode(), OnHelpCompleted);
+                HelpService.ShowModeDialog(mainWindow, ReadMode(), OnHelpCompleted);
             }
             finally
             {
@@ -341,7 +342,7 @@ namespace App.Icons
                 bool autoStart = false;
                 try
                 {
-                    autoStart = AutoStartManager.xo();
+                    autoStart = AutoStartManager.IsEnabled();
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or SecurityException)
                 {
@@ -382,14 +383,14 @@ namespace App.Icons
             isCheckingForUpdates = true;
             try
             {
-                UpdateInfoEventArgs? info = await UpdateChecker.nq(cancellation.Token);
+                UpdateInfoEventArgs? info = await UpdateChecker.CheckAsync(cancellation.Token);
                 // Exit may have begun during the await, so no result is acted on.
                 if (cancellation.IsCancellationRequested) return;
 
                 if (info is { IsUpdateAvailable: true })
                 {
                     // When the overload taking info returns true, the application exits.
-                    if (UpdateChecker.nq(info))
+                    if (UpdateChecker.StartUpdate(info))
                     {
                         Exit();
                     }
@@ -448,7 +449,7 @@ namespace App.Icons
         {
             try
             {
-                AutoStartManager.jf(enabled);
+                AutoStartManager.SetEnabled(enabled);
                 return null;
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or SecurityException)
