@@ -56,7 +56,7 @@ public sealed partial class SettingsWindow : Window
 
     private readonly Action languageChanged;
 
-    private readonly Action exit;
+    private readonly Action showLicense;
 
     private readonly Func<Task> checkForUpdate;
 
@@ -66,13 +66,13 @@ public sealed partial class SettingsWindow : Window
     /// </summary>
     private bool suppressEvents = true;
 
-    internal SettingsWindow(FMEasyMode.Settings settings, bool runAtStartup, Func<FMEasyMode.Settings, MessageKey?> applySettings, Func<bool, MessageKey?> applyRunAtStartup, Action languageChanged, Action exit, Func<Task> checkForUpdate, string? pendingUpdateVersion)
+    internal SettingsWindow(FMEasyMode.Settings settings, bool runAtStartup, Func<FMEasyMode.Settings, MessageKey?> applySettings, Func<bool, MessageKey?> applyRunAtStartup, Action languageChanged, Action showLicense, Func<Task> checkForUpdate, string? initialError)
     {
         this.applySettings = applySettings;
         this.applyRunAtStartup = applyRunAtStartup;
         this.settings = settings;
         this.languageChanged = languageChanged;
-        this.exit = exit;
+        this.showLicense = showLicense;
         this.checkForUpdate = checkForUpdate;
         this.InitializeComponent();
         this.FitnessCheckBox.IsChecked = settings.Fitness;
@@ -80,17 +80,17 @@ public sealed partial class SettingsWindow : Window
         this.MoraleCheckBox.IsChecked = settings.Morale;
         this.TacticalCheckBox.IsChecked = settings.Tactical;
         this.IntervalTextBox.Text = settings.IntervalSeconds.ToString(CultureInfo.InvariantCulture);
-        this.AutoActionCheckBox.IsChecked = runAtStartup;
+        this.RunAtStartupCheckBox.IsChecked = runAtStartup;
         this.suppressEvents = false;
         this.RefreshTexts();
         // The SelectionChanged raised here returns early because the selected item equals
         // Localizer.CurrentLanguage().
-        this.ProfileSelector.ItemsSource = Localizer.Languages;
-        this.ProfileSelector.SelectedItem = Localizer.CurrentLanguage();
-        if (pendingUpdateVersion != null)
+        this.LanguageSelector.ItemsSource = Localizer.Languages;
+        this.LanguageSelector.SelectedItem = Localizer.CurrentLanguage();
+        if (initialError != null)
         {
             // A pending update value is converted to a MessageKey and shown in the error line.
-            this.ShowError((MessageKey)pendingUpdateVersion);
+            this.ShowError((MessageKey)initialError);
         }
     }
 
@@ -129,9 +129,9 @@ public sealed partial class SettingsWindow : Window
         this.ModeText.Text = Localizer.Translate(mode == DisplayMode.Unsupported ? "ModeUnsupported" : (mode == DisplayMode.Estimated ? "ModeEstimated" : "ModeMemory"));
     }
 
-    private void OnExitClick(object sender, RoutedEventArgs e)
+    private void OnLicenseClick(object sender, RoutedEventArgs e)
     {
-        this.exit();
+        this.showLicense();
     }
 
     private void OnHelpClick(object sender, RoutedEventArgs e)
@@ -204,7 +204,7 @@ public sealed partial class SettingsWindow : Window
 
     private void OnLanguageSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (!(this.ProfileSelector.SelectedItem is LanguageOption language) || language == Localizer.CurrentLanguage())
+        if (!(this.LanguageSelector.SelectedItem is LanguageOption language) || language == Localizer.CurrentLanguage())
         {
             return;
         }
@@ -234,18 +234,18 @@ public sealed partial class SettingsWindow : Window
         this.MoraleCheckBox.Content = Localizer.Translate("Morale");
         this.IntervalHelpText.Text = Localizer.Translate("IntervalHelp");
         this.IntervalLabel.Text = Localizer.Translate("IntervalSeconds");
-        this.AutoActionCheckBox.Content = Localizer.Translate("RunAtStartup");
+        this.RunAtStartupCheckBox.Content = Localizer.Translate("RunAtStartup");
         this.FooterText.Text = UpdateChecker.VersionText();
-        this.ApplyChangesButton.Content = Localizer.Translate("CheckForUpdates");
+        this.CheckForUpdateButton.Content = Localizer.Translate("CheckForUpdates");
         // The stored notice, mode, status and error go through their Show methods again so they
         // render in the new language.
         this.ShowNotice(this.notice);
-        this.OpenLink.Inlines.Clear();
-        this.OpenLink.Inlines.Add(Localizer.Translate("License"));
-        this.ResetLink.Inlines.Clear();
-        this.ResetLink.Inlines.Add(Localizer.Translate("MoraleWarning"));
+        this.LicenseLink.Inlines.Clear();
+        this.LicenseLink.Inlines.Add(Localizer.Translate("License"));
+        this.WarningHelpLink.Inlines.Clear();
+        this.WarningHelpLink.Inlines.Add(Localizer.Translate("MoraleWarning"));
         this.ShowMode(this.mode);
-        SettingsWindow.SetAccessibleName(this.ProfileSelector, "Language");
+        SettingsWindow.SetAccessibleName(this.LanguageSelector, "Language");
         SettingsWindow.SetAccessibleName(this.IntervalTextBox, "IntervalSeconds");
         SettingsWindow.SetAccessibleName(this.ApplyButton, "SettingsLicense");
         SettingsWindow.SetAccessibleName(this.CloseButton, "SettingsExit");
@@ -258,12 +258,12 @@ public sealed partial class SettingsWindow : Window
 
     private static void SetAccessibleName(FrameworkElement element, string nameKey)
     {
-        string uIName = Localizer.Translate(nameKey);
-        AutomationProperties.SetName(element, uIName);
+        string name = Localizer.Translate(nameKey);
+        AutomationProperties.SetName(element, name);
         // Text boxes get only the automation name, no tooltip.
         if (!(element is TextBox))
         {
-            element.ToolTip = uIName;
+            element.ToolTip = name;
         }
     }
 
@@ -290,13 +290,13 @@ public sealed partial class SettingsWindow : Window
         {
             return;
         }
-        MessageKey? status = this.applyRunAtStartup(this.AutoActionCheckBox.IsChecked ?? false);
-        if (status != null)
+        MessageKey? error = this.applyRunAtStartup(this.RunAtStartupCheckBox.IsChecked ?? false);
+        if (error != null)
         {
-            this.RevertCheckBox(this.AutoActionCheckBox);
+            this.RevertCheckBox(this.RunAtStartupCheckBox);
         }
         // A null result clears the error line, even an error that came from another control.
-        this.ShowError(status);
+        this.ShowError(error);
     }
 
     private void RevertCheckBox(CheckBox checkBox)
@@ -324,11 +324,11 @@ public sealed partial class SettingsWindow : Window
 
     private void ApplyInterval()
     {
-        // Accepts 5 to 3600 inclusive, the same bounds as Settings.MinInterval and MaxInterval.
-        bool invalid = !int.TryParse(this.IntervalTextBox.Text, out var result) || result < 5 || result > 3600;
+        // Accepts Settings.MinInterval to MaxInterval inclusive.
+        bool invalid = !int.TryParse(this.IntervalTextBox.Text, out var result) || result < FMEasyMode.Settings.MinInterval || result > FMEasyMode.Settings.MaxInterval;
         if (invalid)
         {
-            this.ShowError(new MessageKey("IntervalInvalid", new object[] { 5, 3600 }));
+            this.ShowError(new MessageKey("IntervalInvalid", new object[] { FMEasyMode.Settings.MinInterval, FMEasyMode.Settings.MaxInterval }));
         }
         else if (result != this.settings.IntervalSeconds)
         {
@@ -341,23 +341,23 @@ public sealed partial class SettingsWindow : Window
 
     private bool TryApplySettings(FMEasyMode.Settings newSettings)
     {
-        MessageKey? status = this.applySettings(newSettings);
-        if (status == null)
+        MessageKey? error = this.applySettings(newSettings);
+        if (error == null)
         {
             this.settings = newSettings;
         }
         // The error line is always updated, so a success clears an earlier message.
-        this.ShowError(status);
-        return status == null;
+        this.ShowError(error);
+        return error == null;
     }
 
-    private void ShowError(MessageKey? status)
+    private void ShowError(MessageKey? error)
     {
-        this.error = status;
-        this.ErrorText.Text = status?.Text() ?? string.Empty;
-        this.ErrorText.Visibility = ((status == null) ? Visibility.Collapsed : Visibility.Visible);
+        this.error = error;
+        this.ErrorText.Text = error?.Text() ?? string.Empty;
+        this.ErrorText.Visibility = ((error == null) ? Visibility.Collapsed : Visibility.Visible);
         // Only a shown message is announced; clearing is silent.
-        if (status != null)
+        if (error != null)
         {
             UIElementAutomationPeer.CreatePeerForElement(this.ErrorText)?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
         }
