@@ -79,10 +79,10 @@ internal sealed class ProcessMemory : IDisposable
 
     public unsafe bool TryReadValue<T>(ulong address, out T value) where T : unmanaged
     {
-        T tResult;
-        bool success = TryReadRaw(address, &tResult, sizeof(T));
+        T result;
+        bool success = TryReadRaw(address, &result, sizeof(T));
         // On failure the caller gets default(T), not a partly filled value.
-        value = success ? tResult : default;
+        value = success ? result : default;
         return success;
     }
 
@@ -94,11 +94,11 @@ internal sealed class ProcessMemory : IDisposable
         }
     }
 
-    private unsafe bool TryReadRaw(ulong address, void* pResult, int result)
+    private unsafe bool TryReadRaw(ulong address, void* pResult, int length)
     {
         // Address 0 is rejected before any call, and a short read counts as failure, so callers
         // get every byte or false.
-        return address != 0 && ReadProcessMemory(processHandle, address, pResult, (nuint)result, out nuint bytesRead) && (nint)bytesRead == result;
+        return address != 0 && ReadProcessMemory(processHandle, address, pResult, (nuint)length, out nuint bytesRead) && (nint)bytesRead == length;
     }
 
     public void Dispose()

@@ -32,9 +32,9 @@ public sealed class StatusIcon : FrameworkElement
 		{
 			DrawRotatedRectangle(StringTable.fb(-11767299), 0, 0, 24, 24, drawingContext);
 			int[] rotations = new int[]{ 44,-44,0,90  };
-			foreach(int i in rotations)
+			foreach(int rotation in rotations)
 			{
-				drawingContext.PushTransform(new RotateTransform(i,12,12));
+				drawingContext.PushTransform(new RotateTransform(rotation,12,12));
 				DrawRotatedRectangle(StringTable.fb(-11767313), -7, 9, 38, 6, drawingContext);
 				DrawRotatedRectangle(StringTable.fb(-11767399), -7,10.5, 38, 3, drawingContext);
 				drawingContext.Pop();

@@ -69,7 +69,7 @@ namespace App.Icons
         /// <summary>
         /// Last report received, kept so a settings window created later shows it at once.
         /// </summary>
-        private StatusReport startupStatus = new((MessageKey)StringTable.fb(-11766613), null, null, false, false, false, null);
+        private StatusReport lastStatus = new((MessageKey)StringTable.fb(-11766613), null, null, false, false, false, null);
 
         protected override void OnStartup(StartupEventArgs e)
         {
@@ -156,7 +156,7 @@ namespace App.Icons
 
         private void OnStatusChanged(StatusReport report)
         {
-            startupStatus = report;
+            lastStatus = report;
             mainWindow?.ShowStatus(report);
 
             if (report.IsError() && !errorBalloonShown)
@@ -362,7 +362,7 @@ namespace App.Icons
                     settingsError);
                 MainWindow = mainWindow;
                 // A new window starts with the last poll report and the current mode, not blank.
-                mainWindow.ShowStatus(startupStatus);
+                mainWindow.ShowStatus(lastStatus);
                 mainWindow.ShowMode(ReadMode());
             }
 
@@ -374,8 +374,8 @@ namespace App.Icons
             if (cancellation.IsCancellationRequested) return;
 
             // A forced request sets the flag even when a check is already running. For example, if
-            // the user asks during the startup check, this call returns at 303 and the running
-            // check shows its result.
+            // the user asks during the startup check, this call returns at the isCheckingForUpdates
+            // check and the running check shows its result.
             showUpdateMessages |= forced;
             if (forced) mainWindow?.ShowNotice((MessageKey)StringTable.fb(-11766690));
 
